@@ -191,6 +191,15 @@ namespace TelmeLix
     }
     public class EstadoServidor { public bool online { get; set; } }
 
+    // Resultado de Updater.Run
+    public class UpdateResult
+    {
+        public bool Ok;
+        public string? Message;
+        public string Version = "";
+        public bool NeedsCloseGame;
+    }
+
     // Manifest del cliente (updater/launcher/cliente.json)
     public class ManifestFile { public string p { get; set; } public long s { get; set; } public string h { get; set; } }
     public class Manifest
