@@ -77,13 +77,13 @@ namespace TelmeLix
     public static class Cfg
     {
         // Where the backend lives (same server that serves the client files)
-        public const string BaseUrl      = "https://garrora.example/";
-        public const string UrlConfig    = BaseUrl + "launcher/config.php";
-        public const string UrlEstado    = BaseUrl + "launcher/estado.php";
-        public const string UrlNoticias  = BaseUrl + "launcher/noticias.php";
-        public const string UrlCliente   = BaseUrl + "updater/launcher/cliente.json";
-        public const string UrlArchivos  = BaseUrl + "updater/launcher/cliente/";
-        public const string UrlApp       = BaseUrl + "updater/launcher/app/launcher.json";
+        public static readonly string BaseUrl      = Environment.GetEnvironmentVariable("LAUNCHER_URL") ?? "https://garrora.example/";
+        public static readonly string UrlConfig    = BaseUrl + "launcher/config.php";
+        public static readonly string UrlEstado    = BaseUrl + "launcher/estado.php";
+        public static readonly string UrlNoticias  = BaseUrl + "launcher/noticias.php";
+        public static readonly string UrlCliente   = BaseUrl + "updater/launcher/cliente.json";
+        public static readonly string UrlArchivos  = BaseUrl + "updater/launcher/cliente/";
+        public static readonly string UrlApp       = BaseUrl + "updater/launcher/app/launcher.json";
         // Version del lanzador leida del ensamblado. Asi el numero en pantalla
         // y el que envia al updater van siempre sincronizados.
         public static readonly Version AppVersion =

@@ -71,7 +71,7 @@ namespace TelmeLix
             Report(new Avance { Estado = "Buscando actualizaciones..." }, force: true);
 
             Manifest man;
-            try { man = await Cfg.GetJson<Manifest>("https://updates.example/updater/launcher/cliente.json", 20); }
+            try { man = await Cfg.GetJson<Manifest>(Cfg.UrlCliente, 20); }
             catch
             {
                 res.Message = ClientInstalled
@@ -173,7 +173,7 @@ namespace TelmeLix
         private async Task InstallFromZip(string zipRel)
         {
             string zipPath = Path.Combine(Cfg.DataDir, "cliente_descarga.zip");
-            string url = "https://updates.example/" + Cfg.EscapePath(zipRel.TrimStart('/'));
+            string url = Cfg.BaseUrl + Cfg.EscapePath(zipRel.TrimStart('/'));
             using (var resp = await Cfg.Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
             {
                 resp.EnsureSuccessStatusCode();
@@ -254,7 +254,7 @@ namespace TelmeLix
             string local = LocalPath(f.p);
             string tmpPath = local + ".descarga";
             Directory.CreateDirectory(Path.GetDirectoryName(local));
-            string url = "https://updates.example/updater/launcher/cliente/" + Cfg.EscapePath(f.p) + "?h=" + f.h.Substring(0, Math.Min(8, f.h.Length));
+            string url = Cfg.UrlArchivos + Cfg.EscapePath(f.p) + "?h=" + f.h.Substring(0, Math.Min(8, f.h.Length));
             bool llego = false;
             for (int intento = 1; intento <= 3 && !llego; intento++)
             {
@@ -319,7 +319,7 @@ namespace TelmeLix
         public static async Task<bool> Check(IProgress<Avance> ui)
         {
             LauncherInfo info;
-            try { info = await Cfg.GetJson<LauncherInfo>("https://updates.example/updater/launcher/app/launcher.json", 8); }
+            try { info = await Cfg.GetJson<LauncherInfo>(Cfg.UrlApp, 8); }
             catch { return false; }
             if (info == null || !Version.TryParse(info.version, out var remota)) return false;
             remota = new Version(remota.Major, remota.Minor, Math.Max(0, remota.Build));
@@ -330,7 +330,7 @@ namespace TelmeLix
             string nuevo = exe + ".new";
             try
             {
-                string url = "https://updates.example/updater/launcher/app/" + Uri.EscapeDataString(info.file) + "?v=" + info.version;
+                string url = Cfg.BaseUrl + "updater/launcher/app/" + Uri.EscapeDataString(info.file) + "?v=" + info.version;
                 using (var resp = await Cfg.Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
                 {
                     resp.EnsureSuccessStatusCode();
