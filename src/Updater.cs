@@ -37,19 +37,21 @@ namespace TelmeLix
         {
             string exePath = Path.GetFullPath(Path.Combine(Cfg.ClientDir, "otclient_gl_x64.exe"));
             string nombre = Path.GetFileNameWithoutExtension("otclient_gl_x64.exe");
+            bool abierto = false;
             foreach (var p in Process.GetProcessesByName(nombre))
             {
                 try
                 {
+                    if (abierto) continue;
                     string ruta = p.MainModule?.FileName;
                     // si no podemos leer la ruta, mejor decir "esta abierto" que dejar actualizar encima
                     if (ruta == null || string.Equals(Path.GetFullPath(ruta), exePath,
-                        StringComparison.OrdinalIgnoreCase)) return true;
+                        StringComparison.OrdinalIgnoreCase)) abierto = true;
                 }
-                catch { return true; }
+                catch { abierto = true; }
                 finally { p.Dispose(); }
             }
-            return false;
+            return abierto;
         }
 
         private static string LocalPath(string rel)
