@@ -91,9 +91,9 @@ namespace TelmeLix
             res.Version = man.version;
 
             var state = LocalState.Load();
-            long totalBytes = man.files.Sum(f => (long)f.s);
+            long totalBytes = man.files.Sum(f => f.s);
             var need = await Task.Run(() => FindChanged(man, state, fullCheck, totalBytes));
-            long needBytes = need.Sum(f => (long)f.s);
+            long needBytes = need.Sum(f => f.s);
 
             if (need.Count == 0)
             {
@@ -119,7 +119,7 @@ namespace TelmeLix
                 {
                     await InstallFromZip(man.zip);
                     need = await Task.Run(() => FindChanged(man, state, false, totalBytes));
-                    needBytes = need.Sum(f => (long)f.s);
+                    needBytes = need.Sum(f => f.s);
                 }
                 catch (Exception)
                 {
