@@ -199,7 +199,7 @@ namespace TelmeLix
     {
         public string version { get; set; } = "";
         public string zip { get; set; } = "";
-        public string exe { get; set; } = "otclient_gl_x64.exe";
+        public string exe { get; set; } = Cfg.ClientExe;
         public List<ManifestFile> files { get; set; } = new();
     }
 

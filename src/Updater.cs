@@ -29,12 +29,12 @@ namespace TelmeLix
 
         public Updater(IProgress<Avance> ui) { _ui = ui; }
 
-        public static bool ClientInstalled => File.Exists(Path.Combine(Cfg.ClientDir, "otclient_gl_x64.exe"));
+        public static bool ClientInstalled => File.Exists(Path.Combine(Cfg.ClientDir, Cfg.ClientExe));
 
         public static bool ClientRunning()
         {
-            string exePath = Path.GetFullPath(Path.Combine(Cfg.ClientDir, "otclient_gl_x64.exe"));
-            string nombre = Path.GetFileNameWithoutExtension("otclient_gl_x64.exe");
+            string exePath = Path.GetFullPath(Path.Combine(Cfg.ClientDir, Cfg.ClientExe));
+            string nombre = Path.GetFileNameWithoutExtension(Cfg.ClientExe);
             bool abierto = false;
             foreach (var p in Process.GetProcessesByName(nombre))
             {
@@ -214,7 +214,7 @@ namespace TelmeLix
                         int slash = rel.IndexOf('/');
                         if (slash >= 0) rel = rel.Substring(slash + 1); // quita la carpeta raíz del zip
                         if (rel.Length == 0) continue;
-                        if (rel.Equals("Game Client.exe", StringComparison.OrdinalIgnoreCase)) rel = "otclient_gl_x64.exe";
+                        if (rel.Equals("Game Client.exe", StringComparison.OrdinalIgnoreCase)) rel = Cfg.ClientExe;
                         string destino = LocalPath(rel);
                         Directory.CreateDirectory(Path.GetDirectoryName(destino));
                         try { if (File.Exists(destino)) File.SetAttributes(destino, FileAttributes.Normal); } catch { }
