@@ -212,7 +212,7 @@ namespace TelmeLix
     }
 
     /// <summary>
-    /// Size and timestamp recorded with the hash, presumably to skip rehashing unchanged files.
+    /// Size and timestamp recorded with the hash, so FindChanged skips rehashing unchanged files.
     /// </summary>
     public class LocalFile { public long s { get; set; } public long t { get; set; } public string h { get; set; } }
     public class LocalState
